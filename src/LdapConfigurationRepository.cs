@@ -32,7 +32,7 @@ namespace MitaNix.PeoplePassword.DataImportConsole
             // empty results are skipped here.
             if (childCol != null && childCol.Count > 0)
             {
-                foreach (LdapConfigurationResource pp in childCol)
+                foreach (Wad.Elbert.Data.LdapConfigurationResource pp in childCol)
                 {
                     collection.Add(pp.LdapConfiguration);
                 }
@@ -66,8 +66,8 @@ namespace MitaNix.PeoplePassword.DataImportConsole
             // possibly empty. Callers must handle both cases.
             LdapConfigurationResourceCollection collection = null;
 
-            using (IDataReader reader = new Query(LdapConfigurationResource.Schema)
-                .AddWhere(LdapConfigurationResource.Columns.ResourceId, resourceId)
+            using (IDataReader reader = new Query(Wad.Elbert.Data.LdapConfigurationResource.Schema)
+                .AddWhere(Wad.Elbert.Data.LdapConfigurationResource.Columns.ResourceId, resourceId)
                 .ExecuteReader())
             {
                 if (reader != null)
