@@ -155,7 +155,7 @@ namespace MitaNix.PeoplePassword.DataImportConsole
             {
                 try
                 {
-                    return DecryptUTF32(source);
+                    return Decrypt(source);
                 }
                 catch (Exception)
                 { }

@@ -229,7 +229,8 @@ namespace MitaNix.PeoplePassword.DataImportConsole
                         foreach (int userId in userIds)
                         {
                             Query toDelete = new Query("Enrollment").
-                                WHERE("enrollmentSource", (int)EnrollmentSource.Imported);
+                                WHERE("enrollmentSource", (int)EnrollmentSource.Imported).
+                                AND("userID", userId);
                             toDelete.QueryType = QueryType.Delete;
                             toDelete.Execute();
                         }

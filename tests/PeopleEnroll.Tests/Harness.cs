@@ -76,22 +76,27 @@ namespace PeopleEnroll.Tests
             Execute(File.ReadAllText(Path.Combine(RepositoryRoot, "example", "example.sql")));
         }
 
-        public static void Execute(string sql)
+        public static void Execute(string sql, params object[] values)
         {
-            Query(sql);
+            Query(sql, values);
         }
 
         /// <summary>
-        /// The rows of a query, each an array of its values (null for SQL NULL).
+        /// The rows of a query whose values are @p0, @p1, ...; each row an array of its values (null
+        /// for SQL NULL).
         /// </summary>
-        public static List<object[]> Query(string sql)
+        public static List<object[]> Query(string sql, params object[] values)
         {
             string connectionString = ConfigurationManager.OpenExeConfiguration(ProgramPath).ConnectionStrings.ConnectionStrings["Elbert"].ConnectionString;
             List<object[]> rows = new List<object[]>();
             using (NpgsqlConnection connection = new NpgsqlConnection(connectionString))
             {
                 connection.Open();
-                using (NpgsqlCommand command = new NpgsqlCommand(sql, connection))
+                NpgsqlCommand command = new NpgsqlCommand(sql, connection);
+                for (int i = 0; i < values.Length; i++)
+                {
+                    command.Parameters.AddWithValue("p" + i, values[i]);
+                }
                 using (NpgsqlDataReader reader = command.ExecuteReader())
                 {
                     do
