@@ -17,7 +17,6 @@ namespace System.DirectoryServices
     {
         private DirectoryEntry _searchRoot;
         private string _filter;
-        private SearchScope _searchScope = SearchScope.Subtree;
         private StringCollection _propertiesToLoad = new StringCollection();
         private int _sizeLimit;
         private int _pageSize;
@@ -44,8 +43,7 @@ namespace System.DirectoryServices
         /// </summary>
         public SearchScope SearchScope
         {
-            get { return _searchScope; }
-            set { _searchScope = value; }
+            set { }
         }
 
         public StringCollection PropertiesToLoad
