@@ -402,27 +402,34 @@ namespace MitaNix.PeoplePassword.DataImportConsole
                     {
                         using (System.DirectoryServices.DirectoryEntry partitionsDirectoryEntry = new System.DirectoryServices.DirectoryEntry(string.Format("LDAP://cn=Partitions,{0}", rootDirectoryEntry.Properties["configurationNamingContext"].Value)))
                         {
-                            System.DirectoryServices.SearchResultCollection partitionSearchResults = new System.DirectoryServices.DirectorySearcher(partitionsDirectoryEntry)
+                            using (System.DirectoryServices.DirectorySearcher partitionSearcher = new System.DirectoryServices.DirectorySearcher(partitionsDirectoryEntry)
                             {
                                 Filter = string.Format("(&(objectCategory=crossRef)(nETBIOSName={0}))", EscapeLdapFilterValue(domain)),
                                 SearchScope = System.DirectoryServices.SearchScope.Subtree,
                                 PropertiesToLoad = { "ncName" }
-                            }.FindAll();
-
-                            if (partitionSearchResults.Count > 0 && partitionSearchResults[0].Properties.Contains("ncName") && partitionSearchResults[0].Properties["ncName"].Count > 0 && partitionSearchResults[0].Properties["ncName"][0] != null)
+                            })
+                            using (System.DirectoryServices.SearchResultCollection partitionSearchResults = partitionSearcher.FindAll())
                             {
-                                string ncName = partitionSearchResults[0].Properties["ncName"][0].ToString();
-
-                                using (System.DirectoryServices.DirectoryEntry directoryEntry = new System.DirectoryServices.DirectoryEntry(string.Format("LDAP://{0}", ncName)))
+                                if (partitionSearchResults.Count > 0 && partitionSearchResults[0].Properties.Contains("ncName") && partitionSearchResults[0].Properties["ncName"].Count > 0 && partitionSearchResults[0].Properties["ncName"][0] != null)
                                 {
-                                    System.DirectoryServices.SearchResultCollection searchResults = new System.DirectoryServices.DirectorySearcher(directoryEntry)
+                                    string ncName = partitionSearchResults[0].Properties["ncName"][0].ToString();
+
+                                    using (System.DirectoryServices.DirectoryEntry directoryEntry = new System.DirectoryServices.DirectoryEntry(string.Format("LDAP://{0}", ncName)))
+                                    using (System.DirectoryServices.DirectorySearcher searcher = new System.DirectoryServices.DirectorySearcher(directoryEntry)
                                     {
                                         Filter = string.Format("(&(objectCategory=person)(sAMAccountName={0}))", EscapeLdapFilterValue(sAMAccountName))
-                                    }.FindAll();
-
-                                    if (searchResults.Count > 0)
+                                    })
                                     {
-                                        ldapUserResults.Add(new UserLdapConfiguration<System.DirectoryServices.SearchResultCollection>(searchResults, resourceLdapConfigurations[0]));
+                                        System.DirectoryServices.SearchResultCollection searchResults = searcher.FindAll();
+
+                                        if (searchResults.Count > 0)
+                                        {
+                                            ldapUserResults.Add(new UserLdapConfiguration<System.DirectoryServices.SearchResultCollection>(searchResults, resourceLdapConfigurations[0]));
+                                        }
+                                        else
+                                        {
+                                            searchResults.Dispose();
+                                        }
                                     }
                                 }
                             }
@@ -515,6 +522,10 @@ namespace MitaNix.PeoplePassword.DataImportConsole
                     if (results.User != null && results.User.Count > 0)
                     {
                         return results;
+                    }
+                    if (results.User != null)
+                    {
+                        results.User.Dispose();
                     }
                 }
             }

@@ -90,7 +90,7 @@ namespace MitaNix.PeoplePassword.DataImportConsole
             }
             catch (Exception e)
             {
-                throw new Exception(string.Format(@"Error decrypting data.",e));
+                throw new Exception(@"Error decrypting data.", e);
             }
         }
 
@@ -137,14 +137,15 @@ namespace MitaNix.PeoplePassword.DataImportConsole
             {
                 throw new Exception(string.Format(@"Unable to convert data ""{0}"" from base 64 string.", e));
             }
-            // create a stream reader used to get the decrypted data
-            System.IO.StreamReader sReader = new System.IO.StreamReader(new System.Security.Cryptography.CryptoStream(new System.IO.MemoryStream(sourceData, 0, sourceData.Length), _mobjCryptoServiceUtf32.CreateDecryptor(), System.Security.Cryptography.CryptoStreamMode.Read));
+            // create a crypto stream used to get the decrypted bytes
+            System.Security.Cryptography.CryptoStream csDecrypt = new System.Security.Cryptography.CryptoStream(new System.IO.MemoryStream(sourceData, 0, sourceData.Length), _mobjCryptoServiceUtf32.CreateDecryptor(), System.Security.Cryptography.CryptoStreamMode.Read);
             try
             {
                 System.Collections.Generic.List<byte> dataBytes = new System.Collections.Generic.List<byte>();
-                while (!sReader.EndOfStream)
+                int dataByte;
+                while ((dataByte = csDecrypt.ReadByte()) != -1)
                 {
-                    dataBytes.Add((byte)sReader.Read());
+                    dataBytes.Add((byte)dataByte);
                 }
 
                 // extract the source data until we have reached
@@ -159,7 +160,7 @@ namespace MitaNix.PeoplePassword.DataImportConsole
                 }
                 catch (Exception)
                 { }
-                throw new Exception(string.Format(@"Error decrypting data.", e));
+                throw new Exception(@"Error decrypting data.", e);
             }
         }
 

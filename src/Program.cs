@@ -245,7 +245,7 @@ namespace MitaNix.PeoplePassword.DataImportConsole
             }
             catch (Exception ex)
             {
-                Console.WriteLine(String.Format("An application error occurred. Please check the {0} log file for more information about the error so you can correct it.", defaultLogFileName));
+                Console.WriteLine(String.Format("An application error occurred. Please check the {0} log file for more information about the error so you can correct it.", config.LogFileName));
                 LoggingHelper.WriteMessage(String.Format("{0}--Unhandled exception occurred: {1}", DateTime.Now.ToString(), ex.ToString()), LoggingLevel.Info);
             }
 

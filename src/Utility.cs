@@ -131,6 +131,10 @@ namespace MitaNix.PeoplePassword.DataImportConsole
                     // Otherwise the file is treated as the domain-and-account layout, which uses
                     // two identity columns.
                     userType = (EnrollmentTemplateUserType)Enum.Parse(typeof(EnrollmentTemplateUserType), data[0][0]);
+                    if (userType == EnrollmentTemplateUserType.DomainUser)
+                    {
+                        headerIndex = 2;
+                    }
                 }
                 catch
                 {

@@ -110,10 +110,17 @@ namespace System.DirectoryServices
         }
     }
 
-    public class SearchResultCollection : ReadOnlyCollection<SearchResult>
+    public class SearchResultCollection : ReadOnlyCollection<SearchResult>, IDisposable
     {
         internal SearchResultCollection(IList<SearchResult> results)
             : base(results)
+        {
+        }
+
+        /// <summary>
+        /// The results are read whole by FindAll, so there is nothing left to release.
+        /// </summary>
+        public void Dispose()
         {
         }
     }

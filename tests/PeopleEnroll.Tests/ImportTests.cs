@@ -112,6 +112,7 @@ namespace PeopleEnroll.Tests
         [Theory]
         [InlineData("UserEmail,Response:2\nbob.baker@example.com,Paris\n", Bob)]
         [InlineData("Domain,User,Response:2\nEXAMPLE,carol,Paris\n", Carol)]
+        [InlineData("DomainUser,User,Response:2\nEXAMPLE,carol,Paris\n", Carol)]
         public void EachLayoutFindsItsUser(string csv, string guid)
         {
             Import(csv);

@@ -33,6 +33,7 @@ namespace PeopleEnroll.Tests
         public void DecryptUtf32FallsBackToTheOlderFormatAndFailsOnDataNeitherDecrypts()
         {
             EncryptionHelper helper = new EncryptionHelper();
+            Assert.Equal("café", helper.DecryptUTF32(helper.EncryptUTF32("café")));
 #pragma warning disable CS0618
             Assert.Equal("secret", helper.DecryptUTF32(helper.Encrypt("secret")));
 #pragma warning restore CS0618
