@@ -10,7 +10,9 @@ if ! command -v slapd >/dev/null || ! command -v ldapsearch >/dev/null; then
     DEBIAN_FRONTEND=noninteractive apt-get install -y -qq slapd ldap-utils >/dev/null
 fi
 
-pg_ctlcluster 15 main status >/dev/null 2>&1 || pg_ctlcluster 15 main start
+# A pid file left by an earlier boot can make `status` say running: ask the server itself.
+pg_isready -q || pg_ctlcluster 15 main start || true
+for _ in $(seq 50); do pg_isready -q && break; sleep 0.2; done
 psql_admin() { su postgres -c "psql -v ON_ERROR_STOP=1 -qtA $*"; }
 [ -n "$(psql_admin "-c \"SELECT 1 FROM pg_roles WHERE rolname = 'elbert'\"")" ] ||
     psql_admin "-c \"CREATE ROLE elbert LOGIN PASSWORD 'elbert'\""
