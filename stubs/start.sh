@@ -10,8 +10,12 @@ if ! command -v slapd >/dev/null || ! command -v ldapsearch >/dev/null; then
     DEBIAN_FRONTEND=noninteractive apt-get install -y -qq slapd ldap-utils >/dev/null
 fi
 
-# A pid file left by an earlier boot can make `status` say running: ask the server itself.
-pg_isready -q || pg_ctlcluster 15 main start || true
+# Pid and lock files left by an earlier boot can name a live process: when no server answers, clear them.
+answer=0; pg_isready -q || answer=$?
+if [ "$answer" -eq 2 ]; then
+    rm -f /var/lib/postgresql/15/main/postmaster.pid /var/run/postgresql/.s.PGSQL.5432.lock
+    pg_ctlcluster 15 main start || true
+fi
 for _ in $(seq 50); do pg_isready -q && break; sleep 0.2; done
 psql_admin() { su postgres -c "psql -v ON_ERROR_STOP=1 -qtA $*"; }
 [ -n "$(psql_admin "-c \"SELECT 1 FROM pg_roles WHERE rolname = 'elbert'\"")" ] ||
