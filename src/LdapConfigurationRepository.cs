@@ -26,15 +26,15 @@ namespace MitaNix.PeoplePassword.DataImportConsole
             LdapConfigurationCollection collection = new LdapConfigurationCollection();
 
             LdapConfigurationResourceRepository repo = new LdapConfigurationResourceRepository();
-            LdapConfigurationResourceCollection childCol = repo.FindAllByResource(resourceId);
+            LdapConfigurationResourceCollection configurationResources = repo.FindAllByResource(resourceId);
 
             // FindAllByResource returns null when the query yields no reader, so both null and
             // empty results are skipped here.
-            if (childCol != null && childCol.Count > 0)
+            if (configurationResources != null && configurationResources.Count > 0)
             {
-                foreach (Wad.Elbert.Data.LdapConfigurationResource pp in childCol)
+                foreach (Wad.Elbert.Data.LdapConfigurationResource configurationResource in configurationResources)
                 {
-                    collection.Add(pp.LdapConfiguration);
+                    collection.Add(configurationResource.LdapConfiguration);
                 }
             }
 
