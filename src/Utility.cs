@@ -168,7 +168,6 @@ namespace MitaNix.PeoplePassword.DataImportConsole
                     // if the header prefix is response then we have a required question
                     // if the header prefix is prompt then we have a custom question that needs two columns parsed
                     string[] headerData = data[0][headerQuestionIndex].Split(HEADER_DELIM);
-                    string strHeader = Regex.Replace(data[0][headerQuestionIndex], "^[^:]*:[^:]*:", string.Empty);
 
                     // If we actually have data valid for the headers we will continue processing otherwise we will just get a null reference exception
                     if (headerData.Length > 1)
