@@ -236,7 +236,7 @@ namespace MitaNix.PeoplePassword.DataImportConsole
                 }
 
                 // One directory searcher and one encryption helper are shared by every data row.
-                AdHelper searcher = new AdHelper();
+                AdHelper adHelper = new AdHelper();
 
                 EncryptionHelper encryptionHelper = new EncryptionHelper();
 
@@ -253,7 +253,7 @@ namespace MitaNix.PeoplePassword.DataImportConsole
                         }
                         else
                         {
-                            ParseUser(data[i], userType, bAlternateEmailAddress, searcher, questions, headerIndex, encryptionHelper, returnValue, requiredQuestionPrompts, userIds);
+                            ParseUser(data[i], userType, bAlternateEmailAddress, adHelper, questions, headerIndex, encryptionHelper, returnValue, requiredQuestionPrompts, userIds);
                         }
                     }
                 }
@@ -372,7 +372,7 @@ namespace MitaNix.PeoplePassword.DataImportConsole
 
             // Take the CSV input line and parse it to determine what questions and answers apply to this user and then enter them into the database
             // The user data could be the UPN, the email address, or the domain and SamAccountName
-            int searchIndex = 1;
+            int ldapConfigurationResourceId = (int)LdapConfigurationResource.EnrollmentCenter;
 
             try
             {
@@ -385,14 +385,14 @@ namespace MitaNix.PeoplePassword.DataImportConsole
                         // userSource[0] is their UPN
                         if (userSource != null && userSource.Count > 0)
                         {
-                            userLdapConfigurations = adHelper.FindUserByUpn(userSource[0], searchIndex);
+                            userLdapConfigurations = adHelper.FindUserByUpn(userSource[0], ldapConfigurationResourceId);
                         }
                         break;
                     case EnrollmentTemplateUserType.UserEmail:
                         // userSource[0] is their email
                         if (userSource != null && userSource.Count > 0)
                         {
-                            userLdapConfigurations = adHelper.FindUserByEmailAddress(userSource[0], searchIndex);
+                            userLdapConfigurations = adHelper.FindUserByEmailAddress(userSource[0], ldapConfigurationResourceId);
                         }
                         break;
                     case EnrollmentTemplateUserType.DomainUser:
@@ -400,7 +400,7 @@ namespace MitaNix.PeoplePassword.DataImportConsole
                         // userSource[1] is their SamAccountName
                         if (userSource != null && userSource.Count > 1)
                         {
-                            userLdapConfigurations = adHelper.FindUserBySamAccountName(userSource[0], userSource[1], searchIndex);
+                            userLdapConfigurations = adHelper.FindUserBySamAccountName(userSource[0], userSource[1], ldapConfigurationResourceId);
                         }
                         break;
                 }
